@@ -257,7 +257,7 @@ namespace SpeechMagic.InterActive.Internal
 
 					_channel1 = new ChannelFactory<I1>(meta1);
 
-					_channel1.Endpoint.Behaviors.Add(new ExtendedServiceBehavior() as IEndpointBehavior);
+					_channel1.Endpoint.EndpointBehaviors.Add(new ExtendedServiceBehavior() as IEndpointBehavior);
 
 					setUserAutentication<I1>(_secured, _channel1);
 
@@ -280,7 +280,7 @@ namespace SpeechMagic.InterActive.Internal
 
 					_channel2 = new ChannelFactory<I2>(meta2);
 
-					_channel2.Endpoint.Behaviors.Add(new ExtendedServiceBehavior() as IEndpointBehavior);
+					_channel2.Endpoint.EndpointBehaviors.Add(new ExtendedServiceBehavior() as IEndpointBehavior);
 
 					setUserAutentication<I2>(_secured, _channel2);
 
