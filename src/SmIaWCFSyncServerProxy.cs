@@ -190,7 +190,6 @@ namespace SpeechMagic.InterActive.Internal
 				catch (Exception ex)
 				{
 					l_oLogger.LogError("~SmIaWCFSyncServerProxy failed. " + ex.ToString());
-					throw;
 				}
 			}
 		}

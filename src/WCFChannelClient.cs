@@ -216,7 +216,12 @@ namespace SpeechMagic.InterActive.Internal
 			using (DataSyncLogger l_oLogger = new DataSyncLogger(ms_sModuleName, "Open", string.Format("{0}, {1}", hostname, port)))
 			{
 				// The security flag and the stored host both come from the given hostname, so one
-				// string decides the scheme as well as the host.
+				// string decides the scheme as well as the host. A connection to another address is
+				// dropped first, because the private Open keeps one that is already built.
+				if (DataSyncHelper.IsHTTPS(hostname) != _secured || DataSyncHelper.BaseAddress(hostname) != _hostname || port != _port)
+				{
+					Close();
+				}
 				_secured = DataSyncHelper.IsHTTPS(hostname);
 				_hostname = DataSyncHelper.BaseAddress(hostname);
 				_port = port;
@@ -407,7 +412,6 @@ namespace SpeechMagic.InterActive.Internal
 				catch (Exception ex)
 				{
 					l_oLogger.LogError("~WCFChannelClient failed. " + ex.ToString());
-					throw;
 				}
 			}
 		}
