@@ -95,9 +95,9 @@ namespace SpeechMagic.InterActive.Internal
                 {
                     return new NetTcpBinding(SecurityMode.None)
                     {
-                        MaxReceivedMessageSize = 2147483647,
+                        MaxReceivedMessageSize = int.MaxValue,
                         MaxBufferSize = int.MaxValue,
-                        MaxBufferPoolSize = 2147483647,
+                        MaxBufferPoolSize = int.MaxValue,
                         ReaderQuotas = 
 			            {
 				            MaxArrayLength = int.MaxValue, 
@@ -121,8 +121,8 @@ namespace SpeechMagic.InterActive.Internal
                 oBinding.ReliableSession.Enabled = true;
                 oBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
                 oBinding.Security.Message.ClientCredentialType = MessageCredentialType.UserName;
-                oBinding.MaxReceivedMessageSize = 2147483647;
-                oBinding.MaxBufferPoolSize = 2147483647;
+                oBinding.MaxReceivedMessageSize = Int32.MaxValue;
+                oBinding.MaxBufferPoolSize = Int32.MaxValue;
                 oBinding.ReaderQuotas.MaxArrayLength = Int32.MaxValue;
                 oBinding.ReaderQuotas.MaxBytesPerRead = Int32.MaxValue;
                 oBinding.ReaderQuotas.MaxDepth = Int32.MaxValue;
@@ -131,7 +131,7 @@ namespace SpeechMagic.InterActive.Internal
                 oBinding.ReceiveTimeout = TimeSpan.MaxValue;
                 oBinding.ReliableSession.InactivityTimeout = TimeOut;
 
-                return oBinding as Binding;
+                return oBinding;
             }
 		}
 
@@ -148,7 +148,7 @@ namespace SpeechMagic.InterActive.Internal
                 foreach (OperationDescription op in channel.Endpoint.Contract.Operations)
                 {
                     DataContractSerializerOperationBehavior dataContractBehavior =
-                        op.Behaviors.Find<DataContractSerializerOperationBehavior>() as DataContractSerializerOperationBehavior;
+                        op.Behaviors.Find<DataContractSerializerOperationBehavior>();
 
                     if (dataContractBehavior != null)
                     {
@@ -252,17 +252,17 @@ namespace SpeechMagic.InterActive.Internal
 					l_oLogger.LogInfo(Environment.NewLine + "Registering channel ...");
 
 					// Just dummy values
-					SpnEndpointIdentity l_sEndPointIdentity = new SpnEndpointIdentity("");
+					SpnEndpointIdentity l_oEndPointIdentity = new SpnEndpointIdentity("");
 
 					ServiceEndpoint meta1 = new ServiceEndpoint(
 												ContractDescription.GetContract(typeof(I1)),
 												createBinding(_secured),
 												new EndpointAddress(new Uri(GetChannelDescription(_serviceName, _secured)),
-												l_sEndPointIdentity));
+												l_oEndPointIdentity));
 
 					_channel1 = new ChannelFactory<I1>(meta1);
 
-					_channel1.Endpoint.EndpointBehaviors.Add(new ExtendedServiceBehavior() as IEndpointBehavior);
+					_channel1.Endpoint.EndpointBehaviors.Add(new ExtendedServiceBehavior());
 
 					setUserAutentication<I1>(_secured, _channel1);
 
@@ -281,11 +281,11 @@ namespace SpeechMagic.InterActive.Internal
 												ContractDescription.GetContract(typeof(I2)),
 												createBinding(_secured),
 												new EndpointAddress(new Uri(GetChannelDescription(l_sServiceName, _secured)),
-												l_sEndPointIdentity));
+												l_oEndPointIdentity));
 
 					_channel2 = new ChannelFactory<I2>(meta2);
 
-					_channel2.Endpoint.EndpointBehaviors.Add(new ExtendedServiceBehavior() as IEndpointBehavior);
+					_channel2.Endpoint.EndpointBehaviors.Add(new ExtendedServiceBehavior());
 
 					setUserAutentication<I2>(_secured, _channel2);
 
