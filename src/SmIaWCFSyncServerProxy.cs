@@ -731,10 +731,10 @@ namespace SpeechMagic.InterActive.Internal
 					{
 						// Sends cb bytes of pv and writes the count the service reports into
 						// pcbWritten. A repeated attempt sends the same bytes again.
-						int bytesRead = m_oWCFChannel.Server.Write(pv, cb);
+						int bytesWritten = m_oWCFChannel.Server.Write(pv, cb);
 
-						// stamp the length of received buffer per read operation
-						Marshal.WriteInt32(pcbWritten, bytesRead);
+						// stamp the length of written buffer per write operation
+						Marshal.WriteInt32(pcbWritten, bytesWritten);
 						break;
 					}
 					catch (Exception ex)
