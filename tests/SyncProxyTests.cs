@@ -1,5 +1,5 @@
 /*
- * The proxy's jobs run as the host runs them, against the server stand-in, then the rules they
+ * The proxy's features run as the host runs them, against the server stand-in, then the rules they
  * rest on.
  */
 using System;
